@@ -1,8 +1,6 @@
 using Microsoft.Maui.Platform;
 using System.Net.Http.Json;
 using System.Text.Json;
-using VeldaNo.Models;
-using VeldaNo.UpdateService.Models;
 
 namespace VeldaNo
 {

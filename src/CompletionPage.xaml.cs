@@ -1,4 +1,3 @@
-using Lorlabex.Common;
 using VeldaNo.Languages;
 
 namespace VeldaNo;

@@ -81,12 +81,12 @@ public partial class ConfigurationPage : ContentPage
 
         try
         {
-            response = await client.PostAsync("http://192.168.4.1/cmd_do=wifi", new FormUrlEncodedContent(data));
+            response = await client.PostAsync(DeviceUtils.ModuleUrl, new FormUrlEncodedContent(data));
         }
         catch
         {
             await Task.Delay(5000);
-            response = await client.PostAsync("http://192.168.4.1/cmd_do=wifi", new FormUrlEncodedContent(data));
+            response = await client.PostAsync(DeviceUtils.ModuleUrl, new FormUrlEncodedContent(data));
         }
 
         return response.IsSuccessStatusCode;
@@ -116,7 +116,7 @@ public partial class ConfigurationPage : ContentPage
 
             try
             {
-                var response = await client.GetAsync($"http://192.168.4.1/cmd_do=wifi");
+                var response = await client.GetAsync(DeviceUtils.ModuleUrl);
 
 
                 if (response.IsSuccessStatusCode)

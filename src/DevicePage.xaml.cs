@@ -73,6 +73,12 @@ public partial class DevicePage : ContentPage
 internal class DeviceUtils
 {
 	/// <summary>
+	/// The module's page. Every request to the module reads it here; the preference module_url points it
+	/// elsewhere.
+	/// </summary>
+	public static string ModuleUrl => Preferences.Default.Get("module_url", "http://192.168.4.1/cmd_do=wifi");
+
+	/// <summary>
 	/// Cihazin WiFi ayarlarini bosaltir ve yeniden baslatir: ssid="" passwd="" reboot=reboot.
 	/// Cevap beklenmez, hatalar yok sayilir.
 	/// </summary>
@@ -89,7 +95,7 @@ internal class DeviceUtils
 		// ignored and the caller is never told about them.
 		try
 		{
-			await client.PostAsync("http://192.168.4.1/cmd_do=wifi", new FormUrlEncodedContent(data));
+			await client.PostAsync(ModuleUrl, new FormUrlEncodedContent(data));
 		}
 		catch (Exception)
 		{

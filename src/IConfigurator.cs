@@ -17,7 +17,7 @@ public interface IConfigurator
     bool IsCellularDataEnabled();
 
     Task<List<WifiNetwork>> ScanWifiNetworksAsync();
-    Task<bool> ConnectToWifiAsync(string ssid, string password, bool first, Action onLost = null, CancellationToken cancellationToken = default);
+    Task<bool> ConnectToWifiAsync(string ssid, string password, bool keepConnection, Action onLost = null, CancellationToken token = default);
     Task<string> GetBoundWifiSsidAsync();
     /// <summary>
     /// Releases the binding made by ConnectToWifiAsync.

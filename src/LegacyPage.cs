@@ -1,4 +1,3 @@
-using VeldaNo.ConfigWizard;
 using VeldaNo.Languages;
 
 namespace VeldaNo;
@@ -9,7 +8,7 @@ public partial class LegacyPage : ContentPage
     /// Five seconds bounds how long Continue waits for the module before reporting it missing.
     /// </summary>
     readonly HttpClient client = new() { Timeout = TimeSpan.FromSeconds(5) };
-    readonly string moduleUrl = "http://192.168.4.1/cmd_do=wifi";
+    readonly string moduleUrl = DeviceUtils.ModuleUrl;
 
     public LegacyPage()
     {

@@ -1,7 +1,6 @@
 #if ANDROID
 using Android.Content;
 #endif
-using VeldaNo.ConfigWizard;
 
 namespace VeldaNo;
 

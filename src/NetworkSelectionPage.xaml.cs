@@ -75,7 +75,7 @@ public partial class NetworkSelectionPage : ContentPage
             ssidListView.IsVisible = false;
             activityIndicator.IsVisible = true;
 
-            var response = await client.GetAsync("http://192.168.4.1/cmd_do=wifi");
+            var response = await client.GetAsync(DeviceUtils.ModuleUrl);
             if (!response.IsSuccessStatusCode)
             {
                 throw new Exception("Cannot load information from the device.");
@@ -101,7 +101,7 @@ public partial class NetworkSelectionPage : ContentPage
             await Task.Delay(3000);
 
             HtmlWeb web = new HtmlWeb();
-            var document = await web.LoadFromWebAsync("http://192.168.4.1/cmd_do=wifi");
+            var document = await web.LoadFromWebAsync(DeviceUtils.ModuleUrl);
             // Each network is read from the value attribute of an input inside a table cell; no
             // match returns null, leaving the list empty.
             var nodes = document.DocumentNode.SelectNodes("//tr/td/input/@value");
@@ -174,10 +174,10 @@ public partial class NetworkSelectionPage : ContentPage
             return NetworkType.LorlaBex;
 
         if (body.Contains("SYBEFEN-"))
-            return NetworkType.SybefenXXX;
+            return NetworkType.ProxelXXX;
 
         if (body.Contains("Sybefen-"))
-            return NetworkType.Sybefen;
+            return NetworkType.Proxel;
 
         return NetworkType.Unknown;
     }

@@ -530,7 +530,7 @@ public partial class WizardPage : ContentPage
 
     private async Task<bool> SendHomeCredentialsAsync()
     {
-        var url  = "http://192.168.4.1/cmd_do=wifi";
+        var url  = DeviceUtils.ModuleUrl;
         var form = new Dictionary<string, string>
         {
             { "ssid",     ctx.HomeSSID },
@@ -623,7 +623,7 @@ public partial class WizardPage : ContentPage
 
                 try
                 {
-                    using var response = await httpClient.GetAsync("http://192.168.4.1/cmd_do=wifi",
+                    using var response = await httpClient.GetAsync(DeviceUtils.ModuleUrl,
                                                                    HttpCompletionOption.ResponseHeadersRead);
                     Log($"Response: {(int)response.StatusCode} {response.StatusCode}");
 
@@ -799,7 +799,7 @@ public partial class WizardPage : ContentPage
             try
             {
                 Log($"GET 192.168.4.1/cmd_do=wifi (attempt {attempt}/3)...");
-                var response = await httpClient.GetAsync("http://192.168.4.1/cmd_do=wifi");
+                var response = await httpClient.GetAsync(DeviceUtils.ModuleUrl);
                 Log($"GET response: {(int)response.StatusCode} {response.StatusCode}");
                 if (response.IsSuccessStatusCode)
                 {
@@ -849,8 +849,8 @@ public partial class WizardPage : ContentPage
     private static NetworkType DetectNetworkType(string ssid)
     {
         if (ssid.StartsWith("LorlaBex",  StringComparison.OrdinalIgnoreCase)) return NetworkType.LorlaBex;
-        if (ssid.StartsWith("SYBEFEN",   StringComparison.OrdinalIgnoreCase)) return NetworkType.SybefenXXX;
-        if (ssid.StartsWith("Sybefen",   StringComparison.OrdinalIgnoreCase)) return NetworkType.Sybefen;
+        if (ssid.StartsWith("SYBEFEN",   StringComparison.OrdinalIgnoreCase)) return NetworkType.ProxelXXX;
+        if (ssid.StartsWith("Sybefen",   StringComparison.OrdinalIgnoreCase)) return NetworkType.Proxel;
         return NetworkType.Unknown;
     }
 
