@@ -1,21 +1,40 @@
 // Stand-in for the phone's start (no Android here): what Android and MAUI's MauiApplication and
 // MauiAppCompatActivity do before the first screen shows. Tests and the example start the app here.
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
 
 namespace Android.App;
 
 public static class Launch
 {
-    public static Microsoft.Maui.Controls.Window Start()
+    public static Window Start()
     {
         DispatcherProvider.SetCurrent(new MainDispatcherProvider());
+        DependencyService.RegisterSingleton<IFontNamedSizeService>(new NamedSizes());
         var mauiApp = VeldaNo.MauiProgram.CreateMauiApp();
         var application = mauiApp.Services.GetRequiredService<IApplication>();
         IPlatformApplication.Current = new PlatformApplication(mauiApp.Services, application);
-        return (Microsoft.Maui.Controls.Window)application.CreateWindow(null);
+        return (Window)application.CreateWindow(null);
     }
 
     sealed record PlatformApplication(IServiceProvider Services, IApplication Application) : IPlatformApplication;
+
+    /// <summary>The named font sizes that the platform gives (FontSize="Small" and the like).</summary>
+    sealed class NamedSizes : IFontNamedSizeService
+    {
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+        {
+            NamedSize.Micro => 10,
+            NamedSize.Small or NamedSize.Default => 14,
+            NamedSize.Medium => 17,
+            NamedSize.Large => 22,
+            NamedSize.Caption => 12,
+            NamedSize.Title => 24,
+            NamedSize.Header => 96,
+            _ => 16
+        };
+    }
 
     sealed class MainDispatcherProvider : IDispatcherProvider
     {
