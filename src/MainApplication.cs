@@ -1,0 +1,10 @@
+using Android.App;
+using Android.Runtime;
+
+namespace VeldaNo;
+
+[Application]
+public class MainApplication(IntPtr handle, JniHandleOwnership ownership) : MauiApplication(handle, ownership)
+{
+    protected override MauiApp CreateMauiApp() => MauiProgram.CreateMauiApp();
+}
