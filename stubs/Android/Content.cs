@@ -19,13 +19,8 @@ namespace Android.Content
     public class Intent(string? action)
     {
         public string? Action { get; } = action;
-        public ActivityFlags Flags { get; private set; }
 
-        public Intent SetFlags(ActivityFlags flags)
-        {
-            Flags = flags;
-            return this;
-        }
+        public Intent SetFlags(ActivityFlags flags) => this;
     }
 
     public class IntentFilter(string action)

@@ -39,9 +39,9 @@ namespace Android.Net
         }
     }
 
-    public class LinkAddress(Java.Net.InetAddress address)
+    public class LinkAddress
     {
-        public Java.Net.InetAddress? Address { get; } = address;
+        public Java.Net.InetAddress? Address { get; }
     }
 
     public class LinkProperties

@@ -54,9 +54,8 @@ namespace Android.Net.Wifi
 
         public class WifiLock
         {
-            public bool IsHeld { get; private set; }
-            public void Acquire() => IsHeld = true;
-            public void Release() => IsHeld = false;
+            public void Acquire() { }
+            public void Release() { }
         }
 
         public bool IsWifiEnabled => Radio.WifiEnabled;

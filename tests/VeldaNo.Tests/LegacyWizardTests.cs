@@ -88,6 +88,31 @@ public class LegacyWizardTests
         Assert.Equal("reboot", (await Harness.Until(() => module.Received.FirstOrDefault()))["reboot"]);
     }
 
+    [Fact]
+    public async Task ConfigurationCancel_RebootsModuleOnlyBeforeCredentialsAreSent()
+    {
+        using var module = new ModuleServer("Sybefen-1A2B", Networks);
+        var window = Harness.Start(module: module);
+        var selection = await OpenNetworkSelection(window);
+        selection.Named<CollectionView>("ssidListView").SelectedItem = Items(selection)[1];
+        (await window.UntilTop<ConfigurationPage>()).ToolbarItems.Single().Tap();
+        await window.UntilTop<ManagementPage>();
+        Assert.Equal("reboot", (await Harness.Until(() => module.Received.FirstOrDefault()))["reboot"]);
+
+        selection = await OpenNetworkSelection(window);
+        selection.Named<CollectionView>("ssidListView").SelectedItem = Items(selection)[1];
+        var configuration = await window.UntilTop<ConfigurationPage>();
+        configuration.Named<Entry>("Password").Text = "secret123";
+        configuration.Named<Button>("SaveButton").SendClicked();
+        await Harness.Until(() => module.Received.Count == 2);
+        await Task.Delay(200);
+        configuration.ToolbarItems.Single().Tap();
+        await window.UntilTop<ManagementPage>();
+        await Task.Delay(500);
+
+        Assert.Equal("savewifi", module.Received.Last()["savewifi"]);
+    }
+
     [Theory]
     [InlineData("Status: Idle, Connected OK", DeviceStatus.Idle)]
     [InlineData("Connected OK / Connecting", DeviceStatus.Connected)]
