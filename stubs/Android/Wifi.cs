@@ -116,7 +116,6 @@ namespace Java.Util
 {
     public class BitSet
     {
-        readonly HashSet<int> bits = [];
-        public void Set(int index) => bits.Add(index);
+        public void Set(int index) { }
     }
 }
