@@ -162,6 +162,11 @@ public partial class ConfigurationPage : ContentPage
                     }
 
                 }
+                else
+                {
+                    // An error answer counts as a failed try, as an unreachable device does
+                    throw new HttpRequestException(null, null, response.StatusCode);
+                }
             }
             catch 
             {

@@ -196,8 +196,9 @@ public class Configurator : IConfigurator
         var lockMode = OperatingSystem.IsAndroidVersionAtLeast(29)
             ? WifiMode.FullLowLatency
             : WifiMode.FullHighPerf;
-        // Every call creates and acquires a new lock and overwrites the field. Only the most
-        // recent lock is released by ReleaseWifiConnection.
+        // Every call creates and acquires a new lock; a lock still held from an earlier call is
+        // released first, so ReleaseWifiConnection has only the most recent one to free.
+        wifiLock?.Release();
         wifiLock = wifiManager?.CreateWifiLock(lockMode, "LorlabexIoTSetup");
         wifiLock?.Acquire();
 
@@ -252,6 +253,9 @@ public class Configurator : IConfigurator
             .RemoveCapability(NetCapability.Validated)
             .SetNetworkSpecifier(specifier.Build())
             .Build();
+
+        // A retry without a release replaces the earlier request's callback, which is unregistered first
+        try { if (activeNetworkCallback != null) connectivityManager!.UnregisterNetworkCallback(activeNetworkCallback); } catch { }
 
         activeNetworkCallback = new WifiNetworkCallback(
             onAvailable: network =>
@@ -350,10 +354,10 @@ public class Configurator : IConfigurator
         wifiManager.Reconnect();
 
         // Polls every 500 ms for up to 40 rounds, about 20 s, and gives up if the SSID never
-        // matches.
+        // matches. Cancelling the token ends the polling with OperationCanceledException.
         for (var i = 0; i < 40; i++)
         {
-            await Task.Delay(500);
+            await Task.Delay(500, cancellationToken);
             var info = wifiManager.ConnectionInfo;
             if (info?.SSID == $"\"{ssid}\"")
             {
@@ -384,6 +388,9 @@ public class Configurator : IConfigurator
         var request = new NetworkRequest.Builder()
             .AddTransportType(TransportType.Wifi)
             .Build();
+
+        // A retry without a release replaces the earlier callback, which is unregistered first
+        try { if (activeNetworkCallback != null) connectivityManager?.UnregisterNetworkCallback(activeNetworkCallback); } catch { }
 
         activeNetworkCallback = new WifiNetworkCallback(
             onAvailable: _ => { },

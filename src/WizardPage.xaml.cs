@@ -246,6 +246,7 @@ public partial class WizardPage : ContentPage
         var ssid = network.SSID;
         _iotConnectAttempts      = 0;
         _postSent                = false;
+        cellularWasActive        = false;
         ctx.IotSSID              = ssid;
         ctx.IotNetworkType       = DetectNetworkType(ssid);
         ctx.IotRequiresPassword  = network.RequiresPassword;
@@ -375,14 +376,13 @@ public partial class WizardPage : ContentPage
         await StartScanIotAsync();
     }
 
-    private async Task ConnectIotAsync()
+    private async Task ConnectIotAsync(CancellationToken? globalToken = null)
     {
         var ssid        = ctx.IotSSID;
         var pass        = ctx.IotPassword;
         var requiresPwd = ctx.IotRequiresPassword;
 
         currentStep = Step.ConnectingIot;
-        cellularWasActive = false;
         _postStreamBroke  = false;
 
         if (_pageCts.IsCancellationRequested) return;
@@ -414,10 +414,10 @@ public partial class WizardPage : ContentPage
         {
             Log("IoT connection established successfully.");
 
-            // Global 3-minute timeout — independent of the 30s WiFi connect window
+            // Global 3-minute timeout — independent of the 30s WiFi connect window; a reconnect keeps the running one
             using var globalCts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
-            Log("Global 3-minute timeout started.");
-            await SendConfigAndMonitorAsync(globalCts.Token);
+            if (globalToken == null) Log("Global 3-minute timeout started.");
+            await SendConfigAndMonitorAsync(globalToken ?? globalCts.Token);
         }
         else
         {
@@ -454,10 +454,10 @@ public partial class WizardPage : ContentPage
                                        AppResources.OpenSettings, AppResources.Cancel))
                     configurator.OpenCellularSettings();
             }
-            else
+            else if (!globalToken.IsCancellationRequested)
             {
                 Log("Device unreachable after 7s — network binding likely broken, reconnecting IoT...");
-                await ConnectIotAsync();
+                await ConnectIotAsync(globalToken);
                 return;
             }
         }
@@ -489,7 +489,7 @@ public partial class WizardPage : ContentPage
                 if (globalToken.IsCancellationRequested) { await HandleGlobalTimeoutAsync(); return; }
             }
 
-            if (_postStreamBroke && !postOk)
+            if (_postStreamBroke)
             {
                 // Stream broke after sending all bytes — credentials almost certainly delivered
                 Log("POST stream broke after transmission — credentials likely applied — navigating to completion.");
@@ -503,7 +503,7 @@ public partial class WizardPage : ContentPage
                 Log("All POST attempts failed — reconnecting IoT to retry...");
                 try { await Task.Delay(2000, _pageCts.Token); }
                 catch (OperationCanceledException) { return; }
-                await ConnectIotAsync();
+                await ConnectIotAsync(globalToken);
                 return;
             }
         }
@@ -849,7 +849,7 @@ public partial class WizardPage : ContentPage
     private static NetworkType DetectNetworkType(string ssid)
     {
         if (ssid.StartsWith("LorlaBex",  StringComparison.OrdinalIgnoreCase)) return NetworkType.LorlaBex;
-        if (ssid.StartsWith("SYBEFEN",   StringComparison.OrdinalIgnoreCase)) return NetworkType.ProxelXXX;
+        if (ssid.StartsWith("SYBEFEN",   StringComparison.Ordinal))           return NetworkType.ProxelXXX;
         if (ssid.StartsWith("Sybefen",   StringComparison.OrdinalIgnoreCase)) return NetworkType.Proxel;
         return NetworkType.Unknown;
     }

@@ -14,6 +14,8 @@ public static class Radio
     public static bool CellularData { get; set; }
     public static string? JoinedSsid { get; internal set; }
     public static int ScansStarted { get; internal set; }
+    /// <summary>Wi-Fi locks acquired and not yet released (each keeps Wi-Fi at high power).</summary>
+    public static int WifiLocksHeld { get; internal set; }
     public static List<string> StartedActions { get; } = [];
 
     /// <summary>Setting it drops the joined access point when it is no longer in reach.</summary>
@@ -36,6 +38,7 @@ public static class Radio
         CellularData = false;
         JoinedSsid = null;
         ScansStarted = 0;
+        WifiLocksHeld = 0;
         StartedActions.Clear();
         App.Application.Context = new Content.Context();
     }

@@ -54,8 +54,8 @@ namespace Android.Net.Wifi
 
         public class WifiLock
         {
-            public void Acquire() { }
-            public void Release() { }
+            public void Acquire() => Radio.WifiLocksHeld++;
+            public void Release() => Radio.WifiLocksHeld--;
         }
 
         public bool IsWifiEnabled => Radio.WifiEnabled;

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Android;
 using Microsoft.Maui.Storage;
 using VeldaNo.Languages;
@@ -47,6 +48,53 @@ public class ConnectionWizardTests
         Assert.Equal(("Home", "secret123"), (module.Received[0]["ssid"], module.Received[0]["passwd"]));
         Assert.Equal("Connected OK", module.Status);
         Assert.Contains(completion.GetVisualTreeDescendants().OfType<Label>(), l => l.Text == "Sybefen-1A2B");
+    }
+
+    [Fact]
+    public async Task UnreachableModule_ReconnectsWithinTheOneGlobalTimeout()
+    {
+        var window = Harness.Start();
+        Radio.InReach = [Home, new("Sybefen-1A2B", "[ESS]")];
+        File.Delete(WizardPage.LogFilePath);
+        var wizard = await OpenWizard(window);
+        wizard.Named<CollectionView>("NetworkList").SelectedItem = (await Listed(wizard, 2))[0];
+        wizard.Named<Entry>("PasswordEntry").Text = "secret123";
+        wizard.Named<Button>("ConnectBtn").SendClicked();
+
+        static string Log() => File.ReadAllText(WizardPage.LogFilePath);
+        await Harness.Until(() => Regex.Matches(Log(), "IoT connection established").Count >= 2, 60);
+        using var module = new ModuleServer("Sybefen-1A2B", new Dictionary<string, string> { ["Home"] = "secret123" });
+        Preferences.Default.Set("module_url", module.Url);
+        await window.UntilTop<CompletionPage>(40);
+
+        Assert.Single(Regex.Matches(Log(), "Global 3-minute timeout started"));
+    }
+
+    [Fact]
+    public async Task ConnectAgain_ReleasesTheEarlierWifiLock()
+    {
+        Harness.Start();
+        Radio.InReach = [new("Sybefen-1A2B", "[ESS]")];
+        var configurator = IPlatformApplication.Current!.Services.GetRequiredService<IConfigurator>();
+
+        Assert.True(await configurator.ConnectToWifiAsync("Sybefen-1A2B", "", keepConnection: false));
+        Assert.True(await configurator.ConnectToWifiAsync("Sybefen-1A2B", "", keepConnection: false));
+        configurator.ReleaseWifiConnection();
+
+        Assert.Equal(0, Radio.WifiLocksHeld);
+    }
+
+    [Fact]
+    public async Task ConnectCancelled_NeitherBindsNorReportsSuccess()
+    {
+        Harness.Start();
+        Radio.InReach = [new("Sybefen-1A2B", "[ESS]")];
+        var configurator = IPlatformApplication.Current!.Services.GetRequiredService<IConfigurator>();
+        using var cts = new CancellationTokenSource(200);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => configurator.ConnectToWifiAsync("Sybefen-1A2B", "", keepConnection: false, token: cts.Token));
+
+        Assert.Null(await configurator.GetBoundWifiSsidAsync());
     }
 
     [Fact]

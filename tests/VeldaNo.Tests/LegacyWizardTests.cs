@@ -27,6 +27,16 @@ public class LegacyWizardTests
         return page;
     }
 
+    static async Task<ConfigurationPage> SaveHomePassword(Window window)
+    {
+        var selection = await OpenNetworkSelection(window);
+        selection.Named<CollectionView>("ssidListView").SelectedItem = Items(selection)[1];
+        var configuration = await window.UntilTop<ConfigurationPage>();
+        configuration.Named<Entry>("Password").Text = "secret123";
+        configuration.Named<Button>("SaveButton").SendClicked();
+        return configuration;
+    }
+
     static List<ConfigurationContext> Items(NetworkSelectionPage page) =>
         page.Named<CollectionView>("ssidListView").ItemsSource.Cast<ConfigurationContext>().ToList();
 
@@ -99,11 +109,7 @@ public class LegacyWizardTests
         await window.UntilTop<ManagementPage>();
         Assert.Equal("reboot", (await Harness.Until(() => module.Received.FirstOrDefault()))["reboot"]);
 
-        selection = await OpenNetworkSelection(window);
-        selection.Named<CollectionView>("ssidListView").SelectedItem = Items(selection)[1];
-        var configuration = await window.UntilTop<ConfigurationPage>();
-        configuration.Named<Entry>("Password").Text = "secret123";
-        configuration.Named<Button>("SaveButton").SendClicked();
+        var configuration = await SaveHomePassword(window);
         await Harness.Until(() => module.Received.Count == 2);
         await Task.Delay(200);
         configuration.ToolbarItems.Single().Tap();
@@ -111,6 +117,19 @@ public class LegacyWizardTests
         await Task.Delay(500);
 
         Assert.Equal("savewifi", module.Received.Last()["savewifi"]);
+    }
+
+    [Fact]
+    public async Task ConfigurationStatusPoll_CountsAnErrorAnswerAsAFailedTry()
+    {
+        using var module = new ModuleServer("Sybefen-1A2B", Networks);
+        var window = Harness.Start(module: module);
+        var configuration = await SaveHomePassword(window);
+        await Harness.Until(() => module.Received.Count == 1);
+        Preferences.Default.Set("module_url", module.Url.Replace("cmd_do=wifi", "missing"));
+
+        await Harness.Until(() => configuration.Named<Label>("activityText").Text == AppResources.Retry, 15);
+        configuration.ToolbarItems.Single().Tap();
     }
 
     [Theory]
