@@ -111,7 +111,7 @@ public class Configurator : IConfigurator
             // Hidden networks with an empty SSID are dropped. Duplicates from several access
             // points collapse to one entry per SSID. Any WPA or WEP mention in the capabilities
             // string marks the network as needing a password.
-            var cached = wifiManager.ScanResults
+            return wifiManager.ScanResults
                 ?.Where(r => !string.IsNullOrEmpty(r.Ssid))
                 .Select(r => new WifiNetwork
                 {
@@ -122,8 +122,6 @@ public class Configurator : IConfigurator
                 .DistinctBy(n => n.SSID)
                 .OrderBy(n => n.SSID)
                 .ToList() ?? [];
-
-            return cached;
         }
 
         // Wait for the receiver with a timeout
@@ -202,17 +200,14 @@ public class Configurator : IConfigurator
         wifiLock = wifiManager?.CreateWifiLock(lockMode, "LorlabexIoTSetup");
         wifiLock?.Acquire();
 
-        bool connected;
         if (OperatingSystem.IsAndroidVersionAtLeast(29))
         {
-            connected = await ConnectWithSpecifierAsync(ssid, password, onLost, cancellationToken);
+            return await ConnectWithSpecifierAsync(ssid, password, onLost, cancellationToken);
         }
         else
         {
-            connected = await ConnectLegacyAsync(ssid, password, wifiManager, onLost, cancellationToken);
+            return await ConnectLegacyAsync(ssid, password, wifiManager, onLost, cancellationToken);
         }
-        
-        return connected;
     }
 
     /// <summary>

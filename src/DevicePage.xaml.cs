@@ -12,8 +12,6 @@ public partial class DevicePage : ContentPage
 
 		foreach (var (code, label) in LanguageService.Supported)
 		{
-			// Copy the loop value so each button's handler keeps its own language code.
-			var captured = code;
 			var selected = code == LanguageService.Current;
 			var btn = new Button
 			{
@@ -28,7 +26,7 @@ public partial class DevicePage : ContentPage
 				BackgroundColor = selected ? Color.FromArgb("#512BD4") : Color.FromArgb("#e9ecef"),
 				TextColor = selected ? Colors.White : Color.FromArgb("#495057"),
 			};
-			btn.Clicked += (s, e) => OnLanguageButtonClicked(captured);
+			btn.Clicked += (s, e) => OnLanguageButtonClicked(code);
 			LanguageButtonsPanel.Add(btn);
 		}
 	}
@@ -41,13 +39,11 @@ public partial class DevicePage : ContentPage
 		// Sayfa yeniden olusturulur; metinler yeni dilde yuklenir.
 		Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(async () =>
 		{
-			// Keep this instance so it can be removed once the new page is on the stack; pushing
-			// first means the stack never goes empty.
-			var current = this;
+			// Pushing before this page is removed means the stack never goes empty.
 			// A fresh page is needed because the XAML reads its texts once through x:Static at
 			// build time.
 			await Navigation.PushAsync(new DevicePage(), false);
-			Navigation.RemovePage(current);
+			Navigation.RemovePage(this);
 		});
 	}
 
