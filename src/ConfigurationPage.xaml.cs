@@ -121,9 +121,9 @@ public partial class ConfigurationPage : ContentPage
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var json = await response.Content.ReadAsStringAsync();
+                    var body = await response.Content.ReadAsStringAsync();
 
-                    var status = DeviceUtils.DetectDeviceStatus(json);
+                    var status = DeviceUtils.DetectDeviceStatus(body);
 
                     nextWaitSpan = TimeSpan.FromSeconds(5);
                     stopWatch.Reset(); 

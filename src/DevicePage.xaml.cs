@@ -8,7 +8,7 @@ public partial class DevicePage : ContentPage
 	{
 		InitializeComponent();
 		VersionLabel.Text = "v" + Microsoft.Maui.ApplicationModel.AppInfo.VersionString;
-		LogPathLabel.Text = "by Northwind Labs / www.northwind.example";
+		CreditLabel.Text = "by Northwind Labs / www.northwind.example";
 
 		foreach (var (code, label) in LanguageService.Supported)
 		{

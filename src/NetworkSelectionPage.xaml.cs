@@ -185,11 +185,11 @@ public partial class NetworkSelectionPage : ContentPage
     private string ExtractDeviceName(string body, string startString)
     {
         int startIndex = body.IndexOf(startString);
-        int endIndexByQuotationMark = body.IndexOf("<", startIndex);
+        int endIndexByAngleBracket = body.IndexOf("<", startIndex);
         int endIndexBySpace = body.IndexOf(" ", startIndex);
         // The name ends at the nearer of "<" and a space, but a missing one (-1) wins the
         // comparison and yields an empty name. Example: "LorlaBex-12 x<" gives "LorlaBex-12".
-        int endIndex = endIndexByQuotationMark <= endIndexBySpace ? endIndexByQuotationMark : endIndexBySpace;
+        int endIndex = endIndexByAngleBracket <= endIndexBySpace ? endIndexByAngleBracket : endIndexBySpace;
 
         if (startIndex == -1 || endIndex == -1)
             return "";
